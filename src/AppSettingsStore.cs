@@ -15,6 +15,8 @@ internal static class AppSettingsStore
 	private static readonly JsonSerializerOptions JsonOptions = new()
 	{
 		WriteIndented = true,
+		// WindowLeft and WindowTop are NaN until a position is saved.
+		NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
 		Converters = { new JsonStringEnumConverter() },
 	};
 

@@ -12,6 +12,7 @@ public enum BatchJobProgressBarAccent
 	Warning,
 	Failed,
 	Pending,
+	Finalizing,
 }
 
 /// <summary>Observable per-profile progress for the batch run window.</summary>

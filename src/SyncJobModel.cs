@@ -77,6 +77,7 @@ namespace QuabeLio
             _watchMinChangeBytes = j.WatchMinChangeBytes < 0 ? 0L : j.WatchMinChangeBytes;
             // 864000 seconds is ten days, the same upper bound the setter applies.
             _watchInactiveQuietSeconds = Math.Clamp(j.WatchInactiveQuietSeconds, 0, 864000);
+            _watchPollingInactiveMode = j.WatchPollingInactiveMode;
             _automationRunOnlyWhenIdleEnabled = j.AutomationRunOnlyWhenIdleEnabled;
             // `AutomationMinUserIdleSeconds` defaults to 120 for older deserialized profiles that omitted this setting.
             _automationMinUserIdleSeconds = j.AutomationMinUserIdleSeconds <= 0
