@@ -106,7 +106,7 @@ internal static class SandboxDemo
         }
         catch (Exception ex) when (ex is Win32Exception or IOException)
         {
-            Fail("Could not encode the demo video: the ffmpeg program must be installed and on PATH.", ex);
+            Fail("Could not encode the demo video: ffmpeg did not start or stopped taking frames (it must be installed and on PATH).", ex);
         }
         finally
         {
