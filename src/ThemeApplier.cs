@@ -11,7 +11,7 @@ internal static class ThemeApplier
 
 	/// <summary>
 	/// Applies the theme of <see cref="AppSettingsData.Theme"/>; System follows the Windows app
-	/// theme. Windows look the resources up by key, so a second call restyles what is open.
+	/// theme.
 	/// </summary>
 	internal static void ApplyEffectiveTheme()
 	{
@@ -26,7 +26,7 @@ internal static class ThemeApplier
 			_ => WindowsAppsUseDarkTheme(),
 		};
 
-		// The dark colours are the fallbacks that the views use when a resource is missing.
+		// The dark muted, accent and finalizing colours are the views' own fallbacks.
 		resources["WindowBackgroundBrush"] = Frozen(dark ? Color.FromRgb(0x0D, 0x11, 0x17) : Colors.White);
 		resources["WindowForegroundBrush"] = Frozen(dark ? Color.FromRgb(0xE6, 0xED, 0xF3) : Color.FromRgb(0x1F, 0x23, 0x28));
 		resources["FgMutedBrush"] = Frozen(dark ? Color.FromRgb(0x9A, 0x9E, 0xAA) : Color.FromRgb(0x59, 0x63, 0x6E));
