@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Input;
 
 namespace QuabeLio;
 
@@ -19,10 +20,12 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Saves on every close, the user's and the one the installer asks for.
+	/// Saves on every close, the user's and the one the installer asks for. Focus first leaves the
+	/// editor, so the box being typed in hands its value to the profile before the save.
 	/// </summary>
 	private void MainWindow_OnClosing(object? sender, CancelEventArgs e)
 	{
+		FocusManager.SetFocusedElement(this, ProfilesList);
 		ProfilesPersistence.Save(_jobs);
 	}
 }
