@@ -384,7 +384,8 @@ public sealed class ProfilesPersistence
 
     /// <summary>
     /// Reads every known profiles location (current store, legacy Local/Roaming folders, per-user install folders and,
-    /// outside Program Files, the EXE folder) and picks the copy with the most profiles, then the newest write time.
+    /// outside Program Files, the EXE folder) and picks the copy with the most profiles, then the newest write time;
+    /// a copy no newer than the current store never wins over it.
     /// </summary>
     internal static DortatecSyncPersistedRoot LoadOrDefault()
     {
@@ -443,13 +444,20 @@ public sealed class ProfilesPersistence
     }
 
     /// <summary>
-    /// More profiles wins first. Only on an equal count does the newer write time win, so a stale
-    /// copy with 5 profiles beats a fresh copy with 3.
+    /// A copy no newer than the current store never replaces it, so profiles deleted there stay
+    /// deleted. Otherwise more profiles wins first, and only on an equal count does the newer
+    /// write time win, so a stale legacy copy with 5 profiles beats a fresh one with 3.
     /// </summary>
     private static bool IsBetterCandidate(
         (string Path, DortatecSyncPersistedRoot Root, DateTime LastWriteUtc) candidate,
         (string Path, DortatecSyncPersistedRoot Root, DateTime LastWriteUtc) current)
     {
+        if (string.Equals(current.Path, ProfilesFilePath, StringComparison.OrdinalIgnoreCase) &&
+            candidate.LastWriteUtc <= current.LastWriteUtc)
+        {
+            return false;
+        }
+
         var nc = candidate.Root.Profiles.Count;
         var ncur = current.Root.Profiles.Count;
         if (nc != ncur)

@@ -545,9 +545,10 @@ namespace QuabeLio
 
         private void AttachActivityLogScrollWatcher()
         {
-            // The TextBox template's ScrollViewer may not exist before the template applies, so
-            // the lookup retries at Loaded priority until it is found. It stops once one is
-            // attached or the TextBox is gone.
+            // The TextBox template's ScrollViewer does not exist before the template applies, and
+            // layout never applies it while the TextBox is collapsed or unloaded, so the template is
+            // applied here. The lookup retries at Loaded priority until it is found. It stops once
+            // one is attached or the TextBox is gone.
             void TryHook()
             {
                 if (TbActivityLog == null || _activityLogScrollViewer != null)
@@ -555,6 +556,7 @@ namespace QuabeLio
                     return;
                 }
 
+                TbActivityLog.ApplyTemplate();
                 var sv = FindVisualChildScrollViewer(TbActivityLog);
                 if (sv == null)
                 {

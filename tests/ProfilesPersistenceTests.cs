@@ -52,23 +52,27 @@ public sealed class ProfilesPersistenceTests
 	}
 
 	[Fact]
-	public void LoadOrDefault_OfTwoSavedCopies_TakesTheOneWithMoreProfilesIntoTheStore()
+	public void LoadOrDefault_TakesANewerCopyWithMoreProfilesIntoTheStore_ButNoOlderOne()
 	{
 		using var dir = new DataDirectory();
 		Assert.True(ProfilesPersistence.Save(NewJobs(1)));
+		File.SetLastWriteTimeUtc(ProfilesPersistence.ProfilesFilePath, DateTime.UtcNow.AddMinutes(-1));
 		var legacy = ProfilesPersistence.LegacyJoessyncProfilesPath;
 		Directory.CreateDirectory(Path.GetDirectoryName(legacy)!);
 		File.WriteAllText(legacy, ProfilesPersistence.SerializeProfilesJson(NewJobs(2)));
 		try
 		{
 			Assert.Equal(2, ProfilesPersistence.LoadOrDefault().Profiles.Count);
+			Assert.Equal(2, ProfilesPersistence.TryImportProfilesFile(ProfilesPersistence.ProfilesFilePath, out _)!.Profiles.Count);
+
+			// A profile deleted and saved stays deleted, though the older copy still holds it.
+			Assert.True(ProfilesPersistence.Save(NewJobs(1)));
+			Assert.Single(ProfilesPersistence.LoadOrDefault().Profiles);
 		}
 		finally
 		{
 			File.Delete(legacy);
 		}
-
-		Assert.Equal(2, ProfilesPersistence.LoadOrDefault().Profiles.Count);
 	}
 
 	[Fact]
