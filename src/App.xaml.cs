@@ -44,7 +44,7 @@ public partial class App : System.Windows.Application
 		// Migrations run in this order, before settings load, so settings are read from the
 		// migrated store directory.
 		ProfilesPersistence.TryMigrateLegacyJoessyncToIronSync();
-		ProfilesPersistence.TryMigrateLegacyFolderSyncLocalToJoessync();
+		ProfilesPersistence.TryMigrateLegacyFolderSyncLocalToIronSync();
 		AppSettingsStore.Load();
 		ThemeApplier.ApplyEffectiveTheme();
 

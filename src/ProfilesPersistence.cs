@@ -75,7 +75,7 @@ public sealed class ProfilesPersistence
     /// Carries profiles from the Folder Sync Local folder to <see cref="StoreDirectory"/> when the latter has no
     /// <c>profiles.json</c> yet. Run once per process before profile load; safe if nothing exists under Folder Sync.
     /// </summary>
-    internal static void TryMigrateLegacyFolderSyncLocalToJoessync()
+    internal static void TryMigrateLegacyFolderSyncLocalToIronSync()
     {
         try
         {
@@ -135,7 +135,7 @@ public sealed class ProfilesPersistence
             }
 
             root.EnsureAtLeastOne();
-            NormalizeMigratedProfilesForJoessync(root);
+            NormalizeMigratedProfilesForIronSync(root);
             // Legacy files are removed only after the new profiles.json is written. If the write
             // fails, the source stays and the migration can run again.
             if (!WriteRootAtomic(root))
@@ -266,7 +266,7 @@ public sealed class ProfilesPersistence
             }
 
             root.EnsureAtLeastOne();
-            NormalizeMigratedProfilesForJoessync(root);
+            NormalizeMigratedProfilesForIronSync(root);
             if (!WriteRootAtomic(root))
             {
                 return;
@@ -334,7 +334,7 @@ public sealed class ProfilesPersistence
         }
     }
 
-    private static void NormalizeMigratedProfilesForJoessync(DortatecSyncPersistedRoot root)
+    private static void NormalizeMigratedProfilesForIronSync(DortatecSyncPersistedRoot root)
     {
         // A schema below 1 is treated as 3, so the block below still upgrades it to 4.
         if (root.Schema < 1)
@@ -418,7 +418,7 @@ public sealed class ProfilesPersistence
         if (candidates.Count == 0)
         {
             var def = DortatecSyncPersistedRoot.CreateDefaultSingleProfile();
-            NormalizeMigratedProfilesForJoessync(def);
+            NormalizeMigratedProfilesForIronSync(def);
             return def;
         }
 
@@ -432,7 +432,7 @@ public sealed class ProfilesPersistence
         }
 
         best.Root.EnsureAtLeastOne();
-        NormalizeMigratedProfilesForJoessync(best.Root);
+        NormalizeMigratedProfilesForIronSync(best.Root);
 
         // After picking another copy (e.g. super old Roaming), refresh the primary store so later saves stay on one path.
         if (!string.Equals(best.Path, ProfilesFilePath, StringComparison.OrdinalIgnoreCase))
@@ -712,7 +712,7 @@ public sealed class ProfilesPersistence
             }
 
             root.EnsureAtLeastOne();
-            NormalizeMigratedProfilesForJoessync(root);
+            NormalizeMigratedProfilesForIronSync(root);
             return root;
         }
         catch (JsonException ex)
