@@ -1,25 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows;
-using System.Windows.Controls;
-using WinForms = System.Windows.Forms;
-using System.Windows.Input;
-using System.Windows.Markup;
-using Win32Microsoft = Microsoft.Win32;
 namespace QuabeLio
 {
     internal sealed record TransferLearningOutcome(
