@@ -10,7 +10,7 @@ internal static class DortatecSyncPrecheck
     /// file that is larger than the largest file the destination volume can hold (for example FAT32).
     /// Passes when the destination limit is unknown.
     /// </summary>
-    internal static DortatecSyncPrecheck.PrecheckResult VerifySourceAgainstDestinationQuota(
+    internal static PrecheckResult VerifySourceAgainstDestinationQuota(
         string sourceRootNormalized,
         string destinationRootNormalized,
         IReadOnlyList<string> excludePatterns,

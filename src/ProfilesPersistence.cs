@@ -186,10 +186,9 @@ public sealed class ProfilesPersistence
             // A settings file still present means the move failed, possibly from a lock, and the
             // folder is kept. Otherwise the whole legacy root is deleted, including any files that
             // were skipped.
-            var legacyStillMaybeLockedSettings = Path.Combine(LegacyFolderSyncLocalRoot, "settings.json");
-            if (File.Exists(legacyStillMaybeLockedSettings))
+            if (File.Exists(legacySettings))
             {
-                Logger.Warn($"Legacy '{legacyStillMaybeLockedSettings}' could not be migrated; leaving '{LegacyFolderSyncLocalRoot}' in place so you can resolve a lock or copy manually.", null);
+                Logger.Warn($"Legacy '{legacySettings}' could not be migrated; leaving '{LegacyFolderSyncLocalRoot}' in place so you can resolve a lock or copy manually.", null);
             }
             else
             {
@@ -356,9 +355,9 @@ public sealed class ProfilesPersistence
 
         // Each renaming is a case-insensitive substring replace applied in this order. "Folder
         // Sync" is handled before "FolderSync", and the result is trimmed again.
-        foreach (var j in root.Profiles.Where(j => !string.IsNullOrWhiteSpace(j.DisplayName))!)
+        foreach (var j in root.Profiles.Where(j => !string.IsNullOrWhiteSpace(j.DisplayName)))
         {
-            var t = j.DisplayName!.Trim();
+            var t = j.DisplayName.Trim();
             t = t.Replace("Folder Sync", "IronSync", StringComparison.OrdinalIgnoreCase);
             t = t.Replace("FolderSync", "IronSync", StringComparison.OrdinalIgnoreCase);
             t = t.Replace("Dortatec'sSync", "IronSync", StringComparison.OrdinalIgnoreCase);

@@ -591,7 +591,7 @@ namespace QuabeLio
             _activityLogScrollViewer = null;
         }
 
-        private void ActivityLogScroll_Changed(object sender, System.Windows.Controls.ScrollChangedEventArgs e)
+        private void ActivityLogScroll_Changed(object sender, ScrollChangedEventArgs e)
         {
             if (sender is ScrollViewer sv)
             {
@@ -1248,9 +1248,7 @@ namespace QuabeLio
             // UI, and the following flush writes only the shown rows back.
             foreach (var tuple in pairs.Take(MaxScheduleRowsUi))
             {
-                var hh = tuple.Item1;
-                var mm = tuple.Item2;
-                AppendScheduleRow(hh, mm);
+                AppendScheduleRow(tuple.Hour, tuple.Minute);
             }
 
             BtnAddScheduleRow!.IsEnabled = ScheduleTimesPanel.Children.Count < MaxScheduleRowsUi;
